@@ -1,6 +1,6 @@
 using AipGateway.AIP;
 using AipGateway.API.Application.Configurations;
-using AipGateway.API.Application.Interfaces.Services;
+using AipGateway.AIP.Service.Services.Interfaces;
 using AipGateway.API.Application.Services;
 using AipGateway.API.Application.Utils;
 using AipGateway.API.Domain.Entities;

@@ -1,9 +1,8 @@
 using AipGateway.AIP;
 using AipGateway.API.Application;
 using AipGateway.API.Application.Configurations;
-using AipGateway.API.Application.Interfaces.Services;
+using AipGateway.AIP.Service.Services.Interfaces;
 using AipGateway.API.Application.Services;
-using AipGateway.API.Domain.Models.Request;
 using AipGateway.API.Domain.Models.Response;
 using AipGateway.API.Repositories;
 using AipGateway.API.Services.Interfaces;

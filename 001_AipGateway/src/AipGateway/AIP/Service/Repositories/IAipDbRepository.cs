@@ -1,7 +1,7 @@
 using AipGateway.API.Application.Configurations;
 using AipGateway.API.Domain.Entities;
 
-namespace AipGateway.AIP.Service.Repositories
+namespace AipGateway.API.Repositories
 {
     /// <summary>
     /// API Database Handler 인터페이스 파일

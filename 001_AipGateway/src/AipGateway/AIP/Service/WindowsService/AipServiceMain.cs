@@ -84,7 +84,7 @@ namespace AipGateway.AIP.Service.WindowsService
             ProcessStartInfo startInfo = new ProcessStartInfo()
             {
                 FileName = filePath,
-                Arguments = $"{port}",
+                Arguments = $"{port} {_aipSettings.ProcessId}",
                 CreateNoWindow = true,
                 UseShellExecute = false
             };
@@ -184,6 +184,9 @@ namespace AipGateway.AIP.Service.WindowsService
 
         public static void Start(AipSettings aipSettings)
         {
+            _builder = AipGatewayHost.CreateBuilder(aipSettings);
+            _builder.Services.AddHostedService<AipServiceMain>();
+            AipGatewayHost.Run(_builder, aipSettings);
         }
         #endregion
     }

@@ -22,6 +22,9 @@ namespace AipGateway.AIP.Service.WindowsService
 
         public static void Start(AipSettings aipSettings)
         {
+            _builder = AipGatewayHost.CreateBuilder(aipSettings);
+            _builder.Services.AddHostedService<AipServiceSub>();
+            AipGatewayHost.Run(_builder, aipSettings);
         }
 
         private static Process? FindProcess(int processId)
