@@ -62,6 +62,14 @@ public class BaseModuleTests
         var validationReply = Assert.IsType<BadRequest<ErrorResponseModel>>(module.Run(validation));
         Assert.Same(Errors, validationReply.Value!.Result!.ValidationErrors);
 
+        // A ValidationException's own errors and message reach the reply, in both forms.
+        var own = new ValidationException("name missing") { Errors = Errors };
+        foreach (var reply in new[] { module.Run(own), await module.RunAsync(own) })
+        {
+            var result = Assert.IsType<BadRequest<ErrorResponseModel>>(reply).Value!.Result!;
+            Assert.Equal(("name missing", (object?)Errors), (result.ExceptionMessage, (object?)result.ValidationErrors));
+        }
+
         // The problem reply takes its title and detail from the exception's Result part.
         var problem = Assert.IsType<ProblemHttpResult>(await module.RunAsync(new DbUpdateException("db failed", new Exception("duplicate key"))));
         Assert.Equal(("db failed", "duplicate key"), (problem.ProblemDetails.Title, problem.ProblemDetails.Detail));

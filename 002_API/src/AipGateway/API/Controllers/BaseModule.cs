@@ -77,17 +77,16 @@ public class BaseModule : ControllerBase
         }
         catch (AipGateway.API.Domain.Exceptions.ValidationException vex)
         {
-            // Errors are read from the inner exception, not from vex itself. A ValidationException
-            // with no ValidationException inside yields null ValidationErrors.
+            // Errors and the message are vex's own, or else those of an inner ValidationException.
             var responseModel = new ErrorResponseModel()
             {
                 Message = vex.InnerException?.Message ?? vex.Message,
                 Result = new ErrorDetailResponseModel()
                 {
-                    ExceptionMessage = vex.InnerException?.Message,
+                    ExceptionMessage = vex.InnerException?.Message ?? vex.Message,
                     ExceptionMessageDetail = vex.InnerException?.Message,
                     ReferenceErrorCode = vex.HResult.ToString(),
-                    ValidationErrors = (vex.InnerException as AipGateway.API.Domain.Exceptions.ValidationException)?.Errors
+                    ValidationErrors = vex.Errors ?? (vex.InnerException as AipGateway.API.Domain.Exceptions.ValidationException)?.Errors
                 },
                 InternalResults = null,
                 StatusCode = HttpStatusCode.BadRequest,
@@ -225,10 +224,10 @@ public class BaseModule : ControllerBase
                 Message = vex.InnerException?.Message ?? vex.Message,
                 Result = new ErrorDetailResponseModel()
                 {
-                    ExceptionMessage = vex.InnerException?.Message,
+                    ExceptionMessage = vex.InnerException?.Message ?? vex.Message,
                     ExceptionMessageDetail = vex.InnerException?.Message,
                     ReferenceErrorCode = vex.HResult.ToString(),
-                    ValidationErrors = (vex.InnerException as AipGateway.API.Domain.Exceptions.ValidationException)?.Errors
+                    ValidationErrors = vex.Errors ?? (vex.InnerException as AipGateway.API.Domain.Exceptions.ValidationException)?.Errors
                 },
                 InternalResults = null,
                 StatusCode = HttpStatusCode.BadRequest,

@@ -66,8 +66,8 @@ namespace AipGateway.API.Services
 
             foreach (TbAipConfig TB_CONFIG in aipConfigList)
             {
-                // Config values are logged in full, unmasked.
-                _log.LogInformation("{0}, {1}, {2}", TB_CONFIG.Id, TB_CONFIG.ConfigKey, TB_CONFIG.ConfigValue);
+                // Only the id and key are logged; values may hold credentials.
+                _log.LogInformation("{0}, {1}", TB_CONFIG.Id, TB_CONFIG.ConfigKey);
                 _aipSetting.SetValue(TB_CONFIG.ConfigKey!, TB_CONFIG.ConfigValue!);
             }
 
@@ -77,7 +77,7 @@ namespace AipGateway.API.Services
 
             foreach (TbAipConfig TB_CONFIG in aipConfigLocalList)
             {
-                _log.LogInformation("{0}, {1}, {2}", TB_CONFIG.Id, TB_CONFIG.ConfigKey, TB_CONFIG.ConfigValue);
+                _log.LogInformation("{0}, {1}", TB_CONFIG.Id, TB_CONFIG.ConfigKey);
                 _aipSetting.SetValue(TB_CONFIG.ConfigKey!, TB_CONFIG.ConfigValue!);
             }
         }

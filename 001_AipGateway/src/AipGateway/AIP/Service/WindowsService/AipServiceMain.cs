@@ -133,12 +133,13 @@ namespace AipGateway.AIP.Service.WindowsService
                     }
                     else
                     {
-                        Process? aliveProcess = FindProcess(p.Id);
+                        using Process? aliveProcess = FindProcess(p.Id);
 
                         if (aliveProcess == null)
                         {
                             _log.LogError("Aip Process Terminated: {0} ==> Port: {1}.", item.ProcessName, item.Port);
 
+                            p.Dispose();
                             item.process = StartSubProcess(item.Port);
                         }
                     }
