@@ -23,7 +23,6 @@ namespace AipGateway.API.Application.Configurations
             {
                 case nameof(Port): Port = int.Parse(value); break;
                 case nameof(Bindings): Bindings = int.Parse(value); break;
-                case nameof(ProcessId): ProcessId = int.Parse(value); break;
                 case nameof(SupportedFileExt): SupportedFileExt = value; break;
                 case nameof(ProtectedFileExt): ProtectedFileExt = value; break;
                 case nameof(SourceFileDir): SourceFileDir = value; break;
