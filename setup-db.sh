@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs MariaDB (Debian's mariadb-server) when it is missing, starts it, and creates the
-# gateway's database, user, tables and shared settings from 002_API/src/schema.sql.
+# gateway's database, user, tables and shared settings from src/schema.sql.
 set -euo pipefail
 cd "$(dirname "$0")"
 if [ ! -x /usr/sbin/mariadbd ]; then
@@ -8,4 +8,4 @@ if [ ! -x /usr/sbin/mariadbd ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y mariadb-server
 fi
 mariadb-admin ping >/dev/null 2>&1 || service mariadb start
-mariadb < 002_API/src/schema.sql
+mariadb < src/schema.sql

@@ -79,7 +79,7 @@ CREATE TABLE IF NOT EXISTS TB_LINKED_DECRYPT_KEY (
     UseYn TINYINT(1) NOT NULL DEFAULT 1
 );
 
--- MipData is the stand-in's folder, relative to the folder that 'dotnet run --project 002_API/src' starts in.
+-- MipData is the stand-in's folder, relative to the folder that 'dotnet run --project src' starts in.
 INSERT IGNORE INTO TB_AIP_CONFIG (AipServerId, ConfigKey, ConfigValue) VALUES
     (0, 'Port', '5000'),
     (0, 'Bindings', '2'),
@@ -87,4 +87,4 @@ INSERT IGNORE INTO TB_AIP_CONFIG (AipServerId, ConfigKey, ConfigValue) VALUES
     (0, 'ProtectedFileExt', '.pdf-.ppdf;.jpg-.pjpg;.png-.ppng'),
     (0, 'SourceFileDir', '/tmp/aipgateway/source/'),
     (0, 'TargetFileDir', '/tmp/aipgateway/target/'),
-    (0, 'MipData', '../../stubs/mip_data');
+    (0, 'MipData', '../stubs/mip_data');
