@@ -57,7 +57,7 @@ public class AipDbRepositoryTests
     {
         IAipDbRepository repository = Repository("1");
 
-        Assert.Equal(0, await repository.InsertAipLables([]));
+        Assert.Equal(0, await repository.InsertAipLabels([]));
         Assert.Equal(0, await repository.UpdateAipTemplates([]));
     }
 

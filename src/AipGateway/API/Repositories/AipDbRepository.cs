@@ -90,14 +90,14 @@ namespace AipGateway.API.Repositories
                 "SELECT LabelId, LabelGuid, LabelName, LabelDesc, CreatedAt, DeletedAt, UseYn FROM TB_AIP_LABEL");
         }
 
-        public Task<int> UpdateAipLables(List<TbAipLabel> updLabels)
+        public Task<int> UpdateAipLabels(List<TbAipLabel> updLabels)
         {
             return ExecuteAsync(
                 "UPDATE TB_AIP_LABEL SET LabelName = @LabelName, LabelDesc = @LabelDesc WHERE LabelId = @LabelId",
                 updLabels);
         }
 
-        public Task<int> InsertAipLables(List<TbAipLabel> newLabels)
+        public Task<int> InsertAipLabels(List<TbAipLabel> newLabels)
         {
             return ExecuteAsync(
                 "INSERT INTO TB_AIP_LABEL (LabelGuid, LabelName, LabelDesc, UseYn) VALUES (@LabelGuid, @LabelName, @LabelDesc, 1)",
@@ -110,18 +110,18 @@ namespace AipGateway.API.Repositories
                 "SELECT PolicyId, PolicyGuid, PolicyName, PolicyDesc, CreatedAt, DeletedAt, UseYn FROM TB_AIP_POLICY");
         }
 
-        public Task<int> UpdateAipPolicies(List<TbAipPolicy> updLabels)
+        public Task<int> UpdateAipPolicies(List<TbAipPolicy> updPolicies)
         {
             return ExecuteAsync(
                 "UPDATE TB_AIP_POLICY SET PolicyName = @PolicyName, PolicyDesc = @PolicyDesc WHERE PolicyId = @PolicyId",
-                updLabels);
+                updPolicies);
         }
 
-        public Task<int> InsertAipPolicies(List<TbAipPolicy> newLabels)
+        public Task<int> InsertAipPolicies(List<TbAipPolicy> newPolicies)
         {
             return ExecuteAsync(
                 "INSERT INTO TB_AIP_POLICY (PolicyGuid, PolicyName, PolicyDesc, UseYn) VALUES (@PolicyGuid, @PolicyName, @PolicyDesc, 1)",
-                newLabels);
+                newPolicies);
         }
 
         public Task<List<TbAipProtection>> LoadAipTemplates()
@@ -130,18 +130,18 @@ namespace AipGateway.API.Repositories
                 "SELECT ProtectionId, ProtectionGuid, ProtectionName, ProtectionDesc, CreatedAt, DeletedAt, UseYn FROM TB_AIP_PROTECTION");
         }
 
-        public Task<int> UpdateAipTemplates(List<TbAipProtection> updLabels)
+        public Task<int> UpdateAipTemplates(List<TbAipProtection> updTemplates)
         {
             return ExecuteAsync(
                 "UPDATE TB_AIP_PROTECTION SET ProtectionName = @ProtectionName, ProtectionDesc = @ProtectionDesc WHERE ProtectionId = @ProtectionId",
-                updLabels);
+                updTemplates);
         }
 
-        public Task<int> InsertAipTemplates(List<TbAipProtection> newLabels)
+        public Task<int> InsertAipTemplates(List<TbAipProtection> newTemplates)
         {
             return ExecuteAsync(
                 "INSERT INTO TB_AIP_PROTECTION (ProtectionGuid, ProtectionName, ProtectionDesc, UseYn) VALUES (@ProtectionGuid, @ProtectionName, @ProtectionDesc, 1)",
-                newLabels);
+                newTemplates);
         }
     }
 }

@@ -29,19 +29,19 @@ namespace AipGateway.API.Repositories
 
         #region AIP Label 정보 읽기/쓰기 처리
         /// <summary>
-        /// Database에 저장된 Aip Lable 정보를 가져온다.
+        /// Database에 저장된 Aip Label 정보를 가져온다.
         /// </summary>
         Task<List<TbAipLabel>> LoadAipLabels();
 
         /// <summary>
-        /// aip.AipLabel에 Lable 정보를 수정한다.
+        /// aip.AipLabel에 Label 정보를 수정한다.
         /// </summary>
-        Task<int> UpdateAipLables(List<TbAipLabel> updLabels);
+        Task<int> UpdateAipLabels(List<TbAipLabel> updLabels);
 
         /// <summary>
-        /// aip.AipLabel에 Lable 정보를 추가한다.
+        /// aip.AipLabel에 Label 정보를 추가한다.
         /// </summary>
-        Task<int> InsertAipLables(List<TbAipLabel> newLabels);
+        Task<int> InsertAipLabels(List<TbAipLabel> newLabels);
         #endregion
 
         #region AIP Policy 정보 읽기 처리
@@ -53,12 +53,12 @@ namespace AipGateway.API.Repositories
         /// <summary>
         /// aip.AipPolicy에 Policy 정보를 수정한다.
         /// </summary>
-        Task<int> UpdateAipPolicies(List<TbAipPolicy> updLabels);
+        Task<int> UpdateAipPolicies(List<TbAipPolicy> updPolicies);
 
         /// <summary>
         /// aip.AipPolicy에 Policy 정보를 추가한다.
         /// </summary>
-        Task<int> InsertAipPolicies(List<TbAipPolicy> newLabels);
+        Task<int> InsertAipPolicies(List<TbAipPolicy> newPolicies);
         #endregion
 
         #region AIP Template 정보 읽기 처리
@@ -70,12 +70,12 @@ namespace AipGateway.API.Repositories
         /// <summary>
         /// aip.AipProtection에 Template 정보를 수정한다.
         /// </summary>
-        Task<int> UpdateAipTemplates(List<TbAipProtection> updLabels);
+        Task<int> UpdateAipTemplates(List<TbAipProtection> updTemplates);
 
         /// <summary>
         /// aip.AipProtection에 Template 정보를 추가한다.
         /// </summary>
-        Task<int> InsertAipTemplates(List<TbAipProtection> newLabels);
+        Task<int> InsertAipTemplates(List<TbAipProtection> newTemplates);
         #endregion
     }
 }

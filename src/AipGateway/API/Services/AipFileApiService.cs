@@ -126,7 +126,7 @@ namespace AipGateway.API.Services
                 var labelList = GlobalService.aipFileManager.SensitivityLabels();
                 _log.LogInformation("AipFileApiService.DownloadAipFileLabels.SensitivityLabels(): {0} EA.", labelList?.Count);
 
-                // A null list returns before the map is published, so GlobalService.aipLableMap
+                // A null list returns before the map is published, so GlobalService.aipLabelMap
                 // keeps its previous contents. An empty list instead publishes an empty map and
                 // writes nothing.
                 if (labelList == null)
@@ -196,7 +196,7 @@ namespace AipGateway.API.Services
 
                 // The in-memory map is replaced before the database writes. A failing UPDATE or
                 // INSERT afterwards still leaves the new map in place.
-                GlobalService.aipLableMap = labelMap;
+                GlobalService.aipLabelMap = labelMap;
 
                 _log.LogInformation("AipFileApiService.DownloadAipFileLabels: UPDATE {0}, NEW {1}.", changedLabelList.Count, newLabelList.Count);
 
@@ -527,8 +527,8 @@ namespace AipGateway.API.Services
 
                     // Only the representative owns a serverMap. Rows added under it keep whatever
                     // serverMap they were loaded with.
-                    LinkedApiKey subApikey = repApiKey.serverMap[linkedApiKey.ServerIpAddr]! as LinkedApiKey;
-                    if (null == subApikey) 
+                    LinkedApiKey subApiKey = repApiKey.serverMap[linkedApiKey.ServerIpAddr]! as LinkedApiKey;
+                    if (null == subApiKey) 
                     {
                         repApiKey.serverMap.Add(linkedApiKey.ServerIpAddr, linkedApiKey);
                     }
@@ -548,11 +548,11 @@ namespace AipGateway.API.Services
 
                     foreach (String serverKey in repApiKey.serverMap.Keys) 
                     {
-                        LinkedApiKey subApikey = repApiKey.serverMap[serverKey]! as LinkedApiKey;
-                        if (null != subApikey) 
+                        LinkedApiKey subApiKey = repApiKey.serverMap[serverKey]! as LinkedApiKey;
+                        if (null != subApiKey) 
                         {
                             // Key values are masked, but server addresses are logged as stored.
-                            _log.LogInformation("API KEY SERVER: {0}, {1}", MaskKey(subApikey.ApiKey), subApikey.ServerIpAddr);
+                            _log.LogInformation("API KEY SERVER: {0}, {1}", MaskKey(subApiKey.ApiKey), subApiKey.ServerIpAddr);
                         }
                     }
                 }
@@ -587,8 +587,8 @@ namespace AipGateway.API.Services
                 {
                     // A missing key yields null here, so the branch below creates the entry. A
                     // null DecryptKey throws.
-                    LinkedDecryptKey repDeryKey = decryptMap[linkedDecrypt.DecryptKey]! as LinkedDecryptKey;
-                    if (null == repDeryKey)
+                    LinkedDecryptKey repDecryptKey = decryptMap[linkedDecrypt.DecryptKey]! as LinkedDecryptKey;
+                    if (null == repDecryptKey)
                     {
                         linkedDecrypt.serverMap = new Hashtable();
                         // A null ServerIpAddr makes Hashtable.Add throw, which ends the load
@@ -599,10 +599,10 @@ namespace AipGateway.API.Services
                         continue;
                     }
 
-                    LinkedDecryptKey subDerykey = repDeryKey.serverMap[linkedDecrypt.ServerIpAddr]! as LinkedDecryptKey;
-                    if (null == subDerykey)
+                    LinkedDecryptKey subDecryptKey = repDecryptKey.serverMap[linkedDecrypt.ServerIpAddr]! as LinkedDecryptKey;
+                    if (null == subDecryptKey)
                     {
-                        repDeryKey.serverMap.Add(linkedDecrypt.ServerIpAddr, linkedDecrypt);
+                        repDecryptKey.serverMap.Add(linkedDecrypt.ServerIpAddr, linkedDecrypt);
                     }
                 }
             }
@@ -613,17 +613,17 @@ namespace AipGateway.API.Services
 
             foreach (String key in GlobalService.decryptKeyMap.Keys)
             {
-                LinkedDecryptKey repDeryKey = GlobalService.decryptKeyMap[key] as LinkedDecryptKey;
-                if (null != repDeryKey)
+                LinkedDecryptKey repDecryptKey = GlobalService.decryptKeyMap[key] as LinkedDecryptKey;
+                if (null != repDecryptKey)
                 {
-                    _log.LogInformation("       DESCRYPT KEY: {0}", MaskKey(repDeryKey.DecryptKey));
+                    _log.LogInformation("       DESCRYPT KEY: {0}", MaskKey(repDecryptKey.DecryptKey));
 
-                    foreach (String serverKey in repDeryKey.serverMap.Keys)
+                    foreach (String serverKey in repDecryptKey.serverMap.Keys)
                     {
-                        LinkedDecryptKey subDeryKey = repDeryKey.serverMap[serverKey] as LinkedDecryptKey;
-                        if (null != subDeryKey)
+                        LinkedDecryptKey subDecryptKey = repDecryptKey.serverMap[serverKey] as LinkedDecryptKey;
+                        if (null != subDecryptKey)
                         {
-                            _log.LogInformation("DESCRYPT KEY SERVER: {0}, {1}", MaskKey(subDeryKey.DecryptKey), subDeryKey.ServerIpAddr);
+                            _log.LogInformation("DESCRYPT KEY SERVER: {0}, {1}", MaskKey(subDecryptKey.DecryptKey), subDecryptKey.ServerIpAddr);
                         }
                     }
                 }

@@ -30,7 +30,7 @@ namespace AipGateway.API.Services
         /* 
          * Aip Informations
          */
-        private Hashtable _aipLableMap = new Hashtable();
+        private Hashtable _aipLabelMap = new Hashtable();
         private Hashtable _aipPolicyMap = new Hashtable();
         private Hashtable _aipProtectionMap = new Hashtable();
         private Hashtable _supportedFileExtMap = new Hashtable();
@@ -49,14 +49,14 @@ namespace AipGateway.API.Services
 
             _aipFileManager = aipFileManager;
 
-            Inititialize();
+            Initialize();
         }
 
         /// <summary>
         /// Builds the extension maps from two ';'-separated settings. If either setting is null,
         /// Split throws here and the service cannot be constructed.
         /// </summary>
-        private void Inititialize()
+        private void Initialize()
         {
             string supportedFileExt = _aipSetting.SupportedFileExt;
             string protectedFileExt = _aipSetting.ProtectedFileExt;
@@ -184,7 +184,7 @@ namespace AipGateway.API.Services
             DownloadAipFilePolicies();
             DownloadAipFileProtections();
 
-            return _aipLableMap.Count + _aipPolicyMap.Count + _aipProtectionMap.Count;
+            return _aipLabelMap.Count + _aipPolicyMap.Count + _aipProtectionMap.Count;
         }
 
         private void DownloadAipFileLabels()
@@ -271,12 +271,12 @@ namespace AipGateway.API.Services
 
                 // The map is replaced before the database writes. If a write fails, memory already
                 // holds the new list while the database does not.
-                _aipLableMap = hashs;
+                _aipLabelMap = hashs;
 
                 _log.LogInformation("AipFileService.DownloadAipFileLabels: UPDATE {0}, NEW {1}.", update.Count, insert.Count);
 
-                int rowUpdate = _repo.UpdateAipLables(update).Result;
-                int rowInsert = (int)_repo.InsertAipLables(insert).Result;
+                int rowUpdate = _repo.UpdateAipLabels(update).Result;
+                int rowInsert = (int)_repo.InsertAipLabels(insert).Result;
 
                 sw.Stop();
                 _log.LogInformation("*** AipFileService.DownloadAipFileLabels: ..End. {0} ms. UPDATE {1}/{2}, NEW {3}/{4}.", sw.ElapsedMilliseconds, update.Count, rowUpdate, insert.Count, rowInsert);

@@ -13,7 +13,7 @@ namespace AipGateway.AIP.Service.WindowsService
         private readonly AipSettings _aipSettings;
         private static WebApplicationBuilder _builder;
 
-        private static List<AipProcessInfomation> _AipProcessList = new List<AipProcessInfomation>();
+        private static List<AipProcessInformation> _AipProcessList = new List<AipProcessInformation>();
 
         public AipServiceMain(ILogger<AipServiceMain> log, AipSettings aipSettings)
         {
@@ -50,7 +50,7 @@ namespace AipGateway.AIP.Service.WindowsService
                     UseShellExecute = false
                 };
 
-                var item = new AipProcessInfomation()
+                var item = new AipProcessInformation()
                 {
                     ProcessName = filePath,
                     CreateAt = DateTime.Now,

@@ -1,6 +1,6 @@
 namespace AipGateway.AIP.Service.WindowsService
 {
-    public class AipProcessInfomation
+    public class AipProcessInformation
     {
         public string ProcessName { get; set; } = string.Empty;
         public DateTime CreateAt { get; set; }

@@ -3,7 +3,7 @@ namespace AipGateway.AIP.Service.Metrics
     /// <summary>
     /// 메트릭 정보 수집기 인터페이스
     /// </summary>
-    public interface IMetircsCollector
+    public interface IMetricsCollector
     {
         /// <summary>
         /// 메트릭 정보 수집
