@@ -60,13 +60,13 @@ public class BaseModule : ControllerBase
                     ReferenceErrorCode = cex.HResult.ToString(),
                     ValidationErrors = null
                 },
-                StatusCode = cex?.StatusCode ?? HttpStatusCode.InternalServerError,
+                StatusCode = cex.StatusCode ?? HttpStatusCode.InternalServerError,
                 Success = false
             };
             // The HTTP status follows the exception's own StatusCode. NotModified is sent as 409
             // Conflict, not 304, so the body is still delivered. Any other or null code becomes a
             // 500 problem reply.
-            return cex?.StatusCode switch
+            return cex.StatusCode switch
             {
                 HttpStatusCode.BadRequest => Results.BadRequest(responseModel),
                 HttpStatusCode.NotFound => Results.NotFound(responseModel),
@@ -173,10 +173,10 @@ public class BaseModule : ControllerBase
                 Message = dex.InnerException?.Message ?? dex.Message,
                 Result = new ErrorDetailResponseModel()
                 {
-                    ExceptionMessage = dex?.Message,
-                    StackTrace = dex?.StackTrace,
-                    ExceptionMessageDetail = dex?.InnerException?.Message,
-                    ReferenceErrorCode = dex?.HResult.ToString(),
+                    ExceptionMessage = dex.Message,
+                    StackTrace = dex.StackTrace,
+                    ExceptionMessageDetail = dex.InnerException?.Message,
+                    ReferenceErrorCode = dex.HResult.ToString(),
                     ValidationErrors = null
                 },
                 InternalResults = null,
@@ -192,17 +192,17 @@ public class BaseModule : ControllerBase
                 InternalResults = cex.Results,
                 Result = new ErrorDetailResponseModel()
                 {
-                    ExceptionMessage = cex?.Message,
-                    StackTrace = cex?.StackTrace,
-                    ExceptionMessageDetail = cex?.InnerException?.Message,
-                    ReferenceErrorCode = cex?.HResult.ToString(),
+                    ExceptionMessage = cex.Message,
+                    StackTrace = cex.StackTrace,
+                    ExceptionMessageDetail = cex.InnerException?.Message,
+                    ReferenceErrorCode = cex.HResult.ToString(),
                     ValidationErrors = null
                 },
-                StatusCode = cex?.StatusCode ?? HttpStatusCode.InternalServerError,
+                StatusCode = cex.StatusCode ?? HttpStatusCode.InternalServerError,
                 Success = false
             };
             // This must map the same codes as the synchronous version, so both paths answer alike.
-            switch (cex?.StatusCode)
+            switch (cex.StatusCode)
             {
                 case HttpStatusCode.BadRequest:
                     return Results.BadRequest(responseModel);

@@ -15,7 +15,7 @@ public static class ResultExtensions
         // bare 500 problem with empty fields.
         return Results.Problem(new ProblemDetails()
         {
-            Status = 500,
+            Status = StatusCodes.Status500InternalServerError,
             Title = errorResponseModel?.Result?.ExceptionMessage,
             Detail = errorResponseModel?.Result?.ExceptionMessageDetail,
             Instance = errorResponseModel?.Result?.ReferenceErrorCode,
@@ -30,7 +30,7 @@ public static class ResultExtensions
     {
         return Results.Problem(new ProblemDetails()
         {
-            Status = 401,
+            Status = StatusCodes.Status401Unauthorized,
             Title = errorResponseModel?.Result?.ExceptionMessage,
             Detail = errorResponseModel?.Result?.ExceptionMessageDetail,
             Instance = errorResponseModel?.Result?.ReferenceErrorCode,

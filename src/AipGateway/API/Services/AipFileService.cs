@@ -66,7 +66,7 @@ namespace AipGateway.API.Services
             foreach (string path in paths)
             {
                 string ext = path.Trim();
-                if (ext.Trim() == "")
+                if (ext == "")
                     continue;
 
                 // Plain entries map to themselves in every map, so labelling or protecting them
@@ -192,7 +192,6 @@ namespace AipGateway.API.Services
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();
-                sw.Start();
                 _log.LogInformation("*** AipFileService.DownloadAipFileLabels: Start.");
 
                 Hashtable hashs = new Hashtable();
@@ -276,7 +275,7 @@ namespace AipGateway.API.Services
                 _log.LogInformation("AipFileService.DownloadAipFileLabels: UPDATE {0}, NEW {1}.", update.Count, insert.Count);
 
                 int rowUpdate = _repo.UpdateAipLabels(update).Result;
-                int rowInsert = (int)_repo.InsertAipLabels(insert).Result;
+                int rowInsert = _repo.InsertAipLabels(insert).Result;
 
                 sw.Stop();
                 _log.LogInformation("*** AipFileService.DownloadAipFileLabels: ..End. {0} ms. UPDATE {1}/{2}, NEW {3}/{4}.", sw.ElapsedMilliseconds, update.Count, rowUpdate, insert.Count, rowInsert);
@@ -296,7 +295,6 @@ namespace AipGateway.API.Services
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();
-                sw.Start();
                 _log.LogInformation("*** AipFileService.DownloadAipFilePolicies: Start.");
 
                 Hashtable hashs = new Hashtable();
@@ -371,7 +369,7 @@ namespace AipGateway.API.Services
                 _log.LogInformation("AipFileService.DownloadAipFilePolicies: UPDATE {0}, NEW {1}.", update.Count, insert.Count);
 
                 int rowUpdate = _repo.UpdateAipPolicies(update).Result;
-                int rowInsert = (int)_repo.InsertAipPolicies(insert).Result;
+                int rowInsert = _repo.InsertAipPolicies(insert).Result;
 
                 sw.Stop();
                 _log.LogInformation("*** AipFileService.DownloadAipFilePolicies: ..End. {0} ms. UPDATE {1}/{2}, NEW {3}/{4}.", sw.ElapsedMilliseconds, update.Count, rowUpdate, insert.Count, rowInsert);
@@ -392,7 +390,6 @@ namespace AipGateway.API.Services
             try
             {
                 Stopwatch sw = Stopwatch.StartNew();
-                sw.Start();
                 _log.LogInformation("*** AipFileService.DownloadAipFileProtections: Start.");
 
                 Hashtable hashs = new Hashtable();
@@ -467,7 +464,7 @@ namespace AipGateway.API.Services
                 _log.LogInformation("AipFileService.DownloadAipFileProtections: UPDATE {0}, NEW {1}.", update.Count, insert.Count);
 
                 int rowUpdate = _repo.UpdateAipTemplates(update).Result;
-                int rowInsert = (int)_repo.InsertAipTemplates(insert).Result;
+                int rowInsert = _repo.InsertAipTemplates(insert).Result;
 
                 sw.Stop();
                 _log.LogInformation("*** AipFileService.DownloadAipFileProtections: ..End. {0} ms. UPDATE {1}/{2}, NEW {3}/{4}.", sw.ElapsedMilliseconds, update.Count, rowUpdate, insert.Count, rowInsert);

@@ -35,11 +35,7 @@ namespace AipGateway.API.Services
             {
                 // Download errors are caught inside the file service, so this task normally
                 // completes even when a sync fails.
-                int taskCount = await Task.Run(() =>
-                {
-                    int count = _aipFileService.DownloadAipFileInformations();
-                    return count;
-                });
+                int taskCount = await Task.Run(() => _aipFileService.DownloadAipFileInformations());
 
                 return new GeneralResponse()
                 {
@@ -65,12 +61,7 @@ namespace AipGateway.API.Services
         {
             try
             {
-                List<AipLabel> labels = await Task.Run(() =>
-                {
-                    return _aipFileService.aipFileManager.SensitivityLabels();
-                });
-
-                return labels;
+                return await Task.Run(() => _aipFileService.aipFileManager.SensitivityLabels());
             }
             catch (Exception)
             {
@@ -85,12 +76,7 @@ namespace AipGateway.API.Services
         {
             try
             {
-                List<AipLabel> labels = await Task.Run(() =>
-                {
-                    return _aipFileService.aipFileManager.ListSensitivityLabels();
-                });
-
-                return labels;
+                return await Task.Run(() => _aipFileService.aipFileManager.ListSensitivityLabels());
             }
             catch (Exception)
             {
@@ -102,12 +88,7 @@ namespace AipGateway.API.Services
         {
             try
             {
-                List<AipTemplate> protections = await Task.Run(() =>
-                {
-                    return _aipFileService.aipFileManager.GetTemplates();
-                });
-
-                return protections;
+                return await Task.Run(() => _aipFileService.aipFileManager.GetTemplates());
             }
             catch (Exception)
             {

@@ -23,7 +23,7 @@ namespace AipGateway.AIP.Service.WindowsService
             InitializeSubProcess();
         }
 
-        #region P.1 Private Method
+        #region Private Method
 
         /// <summary>
         /// Starts Bindings workers from this same executable, each on its own port above the
@@ -109,7 +109,7 @@ namespace AipGateway.AIP.Service.WindowsService
         }
         #endregion
 
-        #region P.2 override Method
+        #region override Method
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             stoppingToken.Register(() =>
@@ -174,14 +174,14 @@ namespace AipGateway.AIP.Service.WindowsService
                 {
                     _log.LogInformation("Aip Process Kill: {0}, {1}", p.Id, item.Port);
                     aliveProcess.Kill();
-                };
+                }
             }
             base.Dispose();
         }
 
         #endregion
 
-        #region P.2 public Method
+        #region public Method
 
         public static void Start(AipSettings aipSettings)
         {
